@@ -244,6 +244,7 @@ namespace OutlookExpanderStyle
 
                                     }
                                     socket_ht.Add(state.name, state);
+                                    OnDockingCheckBoxStatus(new DockingCheckBoxStatusEventArgs(state.name));
                                 }
                             }
                             // This is cleared after every completed frame, valid or not, so
