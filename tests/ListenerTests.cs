@@ -84,7 +84,6 @@ namespace OutlookExpanderStyle.Tests
         public void SendMessageWritesEachSettingToTheStation()
         {
             string name = Agent.NewName();
-            using (var events = new Events(name))
             using (var agent = Agent.Connect())
             {
                 Agent.Online(agent, name);
