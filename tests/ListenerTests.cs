@@ -1,6 +1,8 @@
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace OutlookExpanderStyle.Tests
@@ -46,6 +48,31 @@ namespace OutlookExpanderStyle.Tests
         }
 
         [Fact]
+        public void OnlineFramesArrivingTogetherStoreTheStationOnce()
+        {
+            string name = Agent.NewName();
+            using (var events = new Events(name))
+            using (var first = Agent.Connect())
+            using (var second = Agent.Connect())
+            using (var conn = new SQLiteConnection("data source=" + Path.Combine(Agent.Folder, "log.db")))
+            {
+                // Another writer, such as the window's log insert, holds log.db while both arrive.
+                conn.Open();
+                new SQLiteCommand("BEGIN IMMEDIATE", conn).ExecuteNonQuery();
+                first.Send(Agent.Frame(2, name));
+                second.Send(Agent.Frame(2, name));
+                Thread.Sleep(300);
+                new SQLiteCommand("COMMIT", conn).ExecuteNonQuery();
+
+                Assert.Equal(name, Agent.Next(events.CheckBoxes));
+                Assert.Equal(name, Agent.Next(events.CheckBoxes));
+                Assert.Single(Agent.Addresses(name));
+                Assert.Equal(name, Agent.Next(events.Added));
+                Assert.Empty(events.Added);
+            }
+        }
+
+        [Fact]
         public void LogFrameCarriesTheStationNameAndBadFramesRaiseNothing()
         {
             string name = Agent.NewName();
@@ -71,8 +98,16 @@ namespace OutlookExpanderStyle.Tests
             string name = Agent.NewName();
             using (var events = new Events(name))
             {
+                var older = Agent.Connect();
+                Agent.Online(older, name);
                 var agent = Agent.Connect();
                 Agent.Online(agent, name);
+                // The station reconnected: its older connection closing leaves it online.
+                older.Close();
+                Thread.Sleep(300);
+                Assert.Empty(events.Logs);
+                Assert.True(Agent.Listener.socket_ht.Contains(name));
+
                 agent.Close();
 
                 Assert.Equal("", Agent.Next(events.Logs));

@@ -85,6 +85,7 @@ namespace OutlookExpanderStyle
             {
                 Console.WriteLine(e.ToString());
             }
+            listener.Close();
 
             Console.WriteLine("\nPress ENTER to continue...");
             Console.Read();
@@ -235,15 +236,20 @@ namespace OutlookExpanderStyle
                                 {
                                     Console.WriteLine("OnLogIncoming2");
                                     state.name = Encoding.UTF8.GetString(state.string_send, 0, state.length);
-                                    CheckConnectStatus(state.name, handler.RemoteEndPoint.ToString());
-                                    // An earlier entry for the same name is replaced, so the
-                                    // newest connection is the one registered under that name.
-                                    if (socket_ht.Contains(state.name))
+                                    // Connections are read on several callback threads: the lock
+                                    // keeps the stored row and socket_ht to one entry a name.
+                                    lock (socket_ht)
                                     {
-                                        socket_ht.Remove(state.name);
+                                        CheckConnectStatus(state.name, handler.RemoteEndPoint.ToString());
+                                        // An earlier entry for the same name is replaced, so the
+                                        // newest connection is the one registered under that name.
+                                        if (socket_ht.Contains(state.name))
+                                        {
+                                            socket_ht.Remove(state.name);
 
+                                        }
+                                        socket_ht.Add(state.name, state);
                                     }
-                                    socket_ht.Add(state.name, state);
                                     OnDockingCheckBoxStatus(new DockingCheckBoxStatusEventArgs(state.name));
                                 }
                             }
@@ -261,12 +267,16 @@ namespace OutlookExpanderStyle
             }
             else
             {
-                if (state.name != null)
+                lock (socket_ht)
                 {
-                    // Empty Content with the name tells LogIncoming subscribers that the client is
-                    // gone. Connections without a name close without an event.
-                    OnLogIncoming(new LogIncomingEventArgs("", state.name));
-                    socket_ht.Remove(state.name);
+                    if (state.name != null && socket_ht[state.name] == state)
+                    {
+                        // Empty Content with the name tells LogIncoming subscribers that the client
+                        // is gone. Connections without a name, or whose name a newer connection
+                        // has taken over, close without an event.
+                        OnLogIncoming(new LogIncomingEventArgs("", state.name));
+                        socket_ht.Remove(state.name);
+                    }
                 }
                 handler.Close();
                 return;

@@ -43,6 +43,7 @@ namespace OutlookExpanderStyle
             if (System.Diagnostics.Process.GetProcessesByName(System.Diagnostics.Process.GetCurrentProcess().ProcessName).Length > 1)
             {
                 Close();
+                return;
             }
 
             InitializeComponent();
@@ -381,7 +382,7 @@ namespace OutlookExpanderStyle
 
                     }
                     //Insert to slqite
-                    ExeSqlite(Computer_Name, SqlText(uniqueDockName) + "," + SqlText(type) + "," + SqlText(device_Type) + "," + SqlText(connected) + "," + SqlText(desc) + "," + SqlText(device_Info) + "," + SqlText(port) + "," + SqlText(vid) + "," + SqlText(pid) + "," + SqlText(manufacturer) + "," + SqlText(distinct_ID) + "," + SqlText(time_Stamp) + "," + SqlText(User_Name));
+                    ExeSqlite(Computer_Name, SqlText(uniqueDockName) + "," + SqlText(connected) + "," + SqlText(type) + "," + SqlText(device_Type) + "," + SqlText(desc) + "," + SqlText(device_Info) + "," + SqlText(port) + "," + SqlText(vid) + "," + SqlText(pid) + "," + SqlText(distinct_ID) + "," + SqlText(manufacturer) + "," + SqlText(time_Stamp) + "," + SqlText(User_Name));
 
 
                 }
@@ -612,13 +613,14 @@ namespace OutlookExpanderStyle
                     {
 
                         cmd.Connection = conn;
-                        cmd.CommandText = "SELECT * FROM DisplayName Where name=";
+                        cmd.CommandText = "SELECT * FROM DisplayName Where name=@name";
+                        cmd.Parameters.AddWithValue("@name", ((ListBoxItem)Select_Item.SelectedItem).Content.ToString());
                         sqdr = cmd.ExecuteReader();
-                    }
 
-                    if (sqdr.Read())
-                    {
-                        Console.WriteLine(sqdr.GetString(1) + " " + sqdr.GetInt32(0));
+                        if (sqdr.Read())
+                        {
+                            Console.WriteLine(sqdr.GetString(1) + " " + sqdr.GetInt32(0));
+                        }
                     }
                 }
             }
