@@ -55,10 +55,24 @@ namespace MeldeBex.Tests
         {
             using (var agent = Start("MelvebexDockWorks"))
             {
-                Line(agent);
-                using var tool = Start("MeldeBex", "TerminateKDW=true");
-                Assert.True(tool.WaitForExit(15000));
-                Assert.True(agent.WaitForExit(5000));
+                try
+                {
+                    Line(agent);
+                    using (var keep = Start("MeldeBex", "TerminateKDW=false"))
+                    {
+                        Assert.Equal("TerminateKDW=False", Line(agent));
+                        Assert.True(keep.WaitForExit(15000));
+                        Assert.False(agent.HasExited);
+                    }
+
+                    using var tool = Start("MeldeBex", "TerminateKDW=true");
+                    Assert.True(tool.WaitForExit(15000));
+                    Assert.True(agent.WaitForExit(5000));
+                }
+                finally
+                {
+                    if (!agent.HasExited) agent.Kill();
+                }
             }
         }
 

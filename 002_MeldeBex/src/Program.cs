@@ -48,7 +48,7 @@ namespace MeldeBex
 
                             case "TerminateKDW":
                                 {
-                                    terminateKDW = true;
+                                    terminateKDW = enableState;
                                     commandToSend += string.Format("TerminateKDW={0}&", enableState.ToString());
                                     break;
                                 }
@@ -71,8 +71,8 @@ namespace MeldeBex
             try
             {
                 pipeClient = new NamedPipeClientStream(".", "{3cd32d6b-b03b-48cb-a6e8-d428eaeb41a3}", PipeDirection.Out, PipeOptions.None);
-                // Waits up to 10 seconds for the server; a timeout or write failure is printed and
-                // the program carries on.
+                // Waits up to 10 seconds for the server; a timeout or write failure is printed, and
+                // the program then returns without waiting for the app to exit.
                 pipeClient.Connect(10000);
                 var bytes = Encoding.ASCII.GetBytes(commandToSend);
                 pipeClient.Write(bytes, 0, bytes.Length);
@@ -81,6 +81,7 @@ namespace MeldeBex
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                terminateKDW = false;
             }
             finally
             {
