@@ -9,7 +9,7 @@ namespace OutlookExpanderStyle.Tests
 {
     public class LanguageTests
     {
-        /// <summary>App.CrrentLanguage merges Resources\StringResources_&lt;lang&gt;.xaml, which WPF loads
+        /// <summary>App.CurrentLanguage merges Resources\StringResources_&lt;lang&gt;.xaml, which WPF loads
         /// from the program's g.resources.</summary>
         [Fact]
         public void BuiltProgramHoldsEveryLanguageDictionary()

@@ -32,7 +32,7 @@ namespace OutlookExpanderStyle
         /// dictionary to match. LanguageChanged fires on every set, even when the value is
         /// unchanged.
         /// </summary>
-        public CultureInfo CrrentLanguage
+        public CultureInfo CurrentLanguage
         {
             get
             {
@@ -133,7 +133,7 @@ namespace OutlookExpanderStyle
                         break;
                 }
 
-                OnLanguageChanged(new DynamicLanguageEventArgs() { Langurage = current_lang_ });
+                OnLanguageChanged(new DynamicLanguageEventArgs() { Language = current_lang_ });
             }
         }
 
@@ -169,7 +169,7 @@ namespace OutlookExpanderStyle
             App.bOnlyOneInstance = false;
             m = new Mutex(true, "MelvebexWorks", out App.bOnlyOneInstance);
 
-            // Must be filled before the CrrentLanguage assignment below, which looks its result up
+            // Must be filled before the CurrentLanguage assignment below, which looks its result up
             // in this list.
             Languages = new ObservableCollection<CultureInfo>();
             Languages.Add(new CultureInfo("en-US"));
@@ -186,7 +186,7 @@ namespace OutlookExpanderStyle
 
             // Startup runs before the StartupUri window is created, so the window's first load
             // already sees the merged dictionary.
-            CrrentLanguage = System.Globalization.CultureInfo.CurrentUICulture;
+            CurrentLanguage = System.Globalization.CultureInfo.CurrentUICulture;
 
             // Only the instance that owns the mutex writes crash reports.
             if (App.bOnlyOneInstance == true)

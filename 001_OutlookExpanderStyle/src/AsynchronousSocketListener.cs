@@ -115,7 +115,7 @@ namespace OutlookExpanderStyle
 
         /*
          * @ 2018/05/04
-         * modify the protocol on receiving packet. Declare three variables in StateObject, 1. string_start (check there is a package sent) 2. strint_index (check finishing receive the package) 3. length (check receive correct length of data)
+         * modify the protocol on receiving packet. Declare three variables in StateObject, 1. string_start (check there is a package sent) 2. string_index (check finishing receive the package) 3. length (check receive correct length of data)
          * support react log, react status, and react close client 
          */
         public void ReadCallback(IAsyncResult ar)
@@ -157,7 +157,7 @@ namespace OutlookExpanderStyle
                         if (state.data[i] == 0x01 || state.data[i] == 0x02)
                         {
                             state.string_start = state.data[i];
-                            state.strint_index = 0;
+                            state.string_index = 0;
 
                             // The length is built with OR below, so it and the checksums must
                             // start at zero for each frame.
@@ -173,8 +173,8 @@ namespace OutlookExpanderStyle
                     if (state.string_start != 0)
                     {
                         // Get length
-                        if (state.strint_index == 1) { state.length |= (state.data[i] << 8); }
-                        if (state.strint_index == 2)
+                        if (state.string_index == 1) { state.length |= (state.data[i] << 8); }
+                        if (state.string_index == 2)
                         {
                             // Bytes 0x01 then 0x2C give a length of 300.
                             state.length |= state.data[i];
@@ -187,14 +187,14 @@ namespace OutlookExpanderStyle
                                 state.string_start = 0;
                             }
                         }
-                        if (state.strint_index == 3)
+                        if (state.string_index == 3)
                         {
                             // The checksum is the low byte of the sum of all payload bytes.
                             state.client_checksum = state.data[i];
                             Console.WriteLine("RECV_DATA_CLIENT_CHKSUM:{0:X},({1:X})", state.client_checksum, (state.client_checksum ^ 0xFF));
                         }
                         // Get client inverse checksum
-                        if (state.strint_index == 4)
+                        if (state.string_index == 4)
                         {
                             state.client_inv_checksum = state.data[i];
                             Console.WriteLine("RECV_DATA_CLIENT_INVCHKSUM:{0:X},({1:X})", state.client_inv_checksum, (state.client_inv_checksum ^ 0xFF));
@@ -207,18 +207,18 @@ namespace OutlookExpanderStyle
                         }
 
                         // Get Buff 
-                        if (state.strint_index >= 5)
+                        if (state.string_index >= 5)
                         {
                             state.checksum += state.data[i];
                             // Payload byte n is at frame index n+5.
-                            state.string_send[state.strint_index - 5] = state.data[i];
+                            state.string_send[state.string_index - 5] = state.data[i];
                         }
 
                         // The last payload byte sits at index length+4. With length 0 the frame
                         // ends on the inverse checksum byte, so the checksum byte must then be 0.
-                        if (state.strint_index == (state.length + 4))
+                        if (state.string_index == (state.length + 4))
                         {
-                            Console.WriteLine("index={0}", state.strint_index);
+                            Console.WriteLine("index={0}", state.string_index);
                             Console.WriteLine("length={0}", state.length);
                             Console.WriteLine("RECV_DATA_CHKSUM:{0:X},({1:X})", (state.checksum & 0xFF), (state.checksum ^ 0xFF));
                             Console.WriteLine("********************************************");
@@ -257,7 +257,7 @@ namespace OutlookExpanderStyle
                             // scanning resumes for the next type byte.
                             state.string_start = 0;
                         }
-                        state.strint_index++;
+                        state.string_index++;
                     }
                 }
                 // The receive is posted again only after the whole buffer is consumed. State

@@ -4,10 +4,10 @@ using System.Globalization;
 namespace OutlookExpanderStyle
 {
     /// <summary>
-    /// Event data whose Langurage holds the CultureInfo to apply.
+    /// Event data whose Language holds the CultureInfo to apply.
     /// </summary>
     public class DynamicLanguageEventArgs : EventArgs
     {
-        public CultureInfo Langurage { get; set; }
+        public CultureInfo Language { get; set; }
     }
 }

@@ -16,7 +16,7 @@ namespace OutlookExpanderStyle
         public const int BufferSize = 1024;
         public byte[] data = new byte[BufferSize];
         public short string_start = 0;
-        public uint strint_index = 0;
+        public uint string_index = 0;
         public int length = 0;
         public int checksum = 0;
         public int client_checksum = 0;
