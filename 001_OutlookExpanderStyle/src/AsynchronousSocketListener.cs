@@ -367,11 +367,11 @@ namespace OutlookExpanderStyle
         }
         public class DockingCheckBoxStatusEventArgs : EventArgs
         {
-            public string CheckBoxStatus { get; private set; }
+            public string Name { get; private set; }
 
-            public DockingCheckBoxStatusEventArgs(string checkBoxStatus)
+            public DockingCheckBoxStatusEventArgs(string name)
             {
-                CheckBoxStatus = checkBoxStatus;
+                Name = name;
             }
         }
 

@@ -276,9 +276,9 @@ namespace OutlookExpanderStyle
             {
                 Console.WriteLine("DockingCheckBoxStatusChange------------------");
 
-                // CheckBoxStatus is compared with the selected computer name. Only a match for the
+                // e.Name is compared with the selected computer name. Only a match for the
                 // visible station enables the toggles, and they start unchecked.
-                if (((ListBoxItem)Select_Item.SelectedItem).Content.ToString() == e.CheckBoxStatus)
+                if (((ListBoxItem)Select_Item.SelectedItem).Content.ToString() == e.Name)
                 {
                     Wifi_AS_CheckBox.IsEnabled = true;
                     Mac_AP_CheckBox.IsEnabled = true;
@@ -322,7 +322,7 @@ namespace OutlookExpanderStyle
                     string uniqueDockName = (string)parsedJson["Unique_Dock_Name"];
 
                     //Split the unique dock name into dock name and MAC address
-                    string[] eventIDList = uniqueDockName.Split('-');
+                    string[] dockNameParts = uniqueDockName.Split('-');
 
                     //Type
                     string type = (string)parsedJson["Type"];
@@ -371,14 +371,14 @@ namespace OutlookExpanderStyle
                         // Unique_Dock_Name is expected as exactly two dash-separated parts:
                         // "Dock1-AABBCCDDEEFF" gives DockName "Dock1" and MAC "AABBCCDDEEFF". A
                         // name with more or fewer dashes leaves both columns empty.
-                        if (eventIDList.Length != 2)
+                        if (dockNameParts.Length != 2)
                         {
-                            eventIDList = new string[2];
-                            eventIDList[0] = String.Empty;
-                            eventIDList[1] = String.Empty;
+                            dockNameParts = new string[2];
+                            dockNameParts[0] = String.Empty;
+                            dockNameParts[1] = String.Empty;
                         }
 
-                        LogInfo_Data.Items.Insert(0, new LogInfo { UserName = User_Name, DockName = eventIDList[0], MAC_ADDR = eventIDList[1], Type = type, Device_Type = device_Type, Connected = connected, Description = desc, Device_Info = device_Info, Port = port, Vid = vid, Pid = pid, Manufacturer = manufacturer, Distinct_ID = distinct_ID, Time_Stamp = time_Stamp });
+                        LogInfo_Data.Items.Insert(0, new LogInfo { UserName = User_Name, DockName = dockNameParts[0], MAC_ADDR = dockNameParts[1], Type = type, Device_Type = device_Type, Connected = connected, Description = desc, Device_Info = device_Info, Port = port, Vid = vid, Pid = pid, Manufacturer = manufacturer, Distinct_ID = distinct_ID, Time_Stamp = time_Stamp });
 
                     }
                     //Insert to slqite
@@ -503,7 +503,7 @@ namespace OutlookExpanderStyle
                                     // ExeSqlite hold no NULLs in these columns.
                                     var UniqueDockName = dataReader.GetString(3);
                                     //Split the unique dock name into dock name and MAC address
-                                    string[] eventIDList = UniqueDockName.Split('-');
+                                    string[] dockNameParts = UniqueDockName.Split('-');
 
                                     var Type = dataReader.GetString(4);
                                     var Device_Type = dataReader.GetString(5);
@@ -517,17 +517,17 @@ namespace OutlookExpanderStyle
                                     var Distinct_ID = dataReader.GetString(13);
                                     var Time_Stamp = dataReader.GetString(14);
                                     var User_Name = dataReader.GetString(2);
-                                    if (eventIDList.Length != 2)
+                                    if (dockNameParts.Length != 2)
                                     {
-                                        eventIDList = new string[2];
-                                        eventIDList[0] = String.Empty;
-                                        eventIDList[1] = String.Empty;
+                                        dockNameParts = new string[2];
+                                        dockNameParts[0] = String.Empty;
+                                        dockNameParts[1] = String.Empty;
                                     }
 
                                     // Each row goes in at index 0, so rows read later appear above
                                     // earlier ones. This matches the live feed, which also inserts
                                     // at the top.
-                                    LogInfo_Data.Items.Insert(0, new LogInfo { UserName = User_Name, DockName = eventIDList[0], MAC_ADDR = eventIDList[1], Type = Type, Device_Type = Device_Type, Connected = Connected, Description = Description, Device_Info = Device_Info, Port = Port, Vid = Vid, Pid = Pid, Manufacturer = Manufacturer, Distinct_ID = Distinct_ID, Time_Stamp = Time_Stamp });
+                                    LogInfo_Data.Items.Insert(0, new LogInfo { UserName = User_Name, DockName = dockNameParts[0], MAC_ADDR = dockNameParts[1], Type = Type, Device_Type = Device_Type, Connected = Connected, Description = Description, Device_Info = Device_Info, Port = Port, Vid = Vid, Pid = Pid, Manufacturer = Manufacturer, Distinct_ID = Distinct_ID, Time_Stamp = Time_Stamp });
 
 
 
@@ -710,7 +710,7 @@ namespace OutlookExpanderStyle
             string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ColumnSetings.xml");
             if (File.Exists(path))
             {
-                Boolean flag = true;
+                Boolean settingsRead = true;
                 List<ColumnSettings> savedColumnOrder = null;
                 try
                 {
@@ -725,11 +725,11 @@ namespace OutlookExpanderStyle
                 }
                 catch (Exception)
                 {
-                    flag = false;
+                    settingsRead = false;
                 }
 
                 // A missing, unreadable or empty settings file leaves the XAML layout as it is.
-                if (flag && savedColumnOrder != null && savedColumnOrder.Count > 0)
+                if (settingsRead && savedColumnOrder != null && savedColumnOrder.Count > 0)
                 {
                     int visibleGridViewColumnIndex = 0;
                     foreach (ColumnSettings savedColumnSettings in savedColumnOrder)
@@ -781,7 +781,7 @@ namespace OutlookExpanderStyle
         {
             // A different column count means a column was hidden or shown. With no file loaded,
             // _userColumnOrder is empty, so the layout is always written on the first close.
-            Boolean flag = _userColumnOrder.Count != LogInfoGridView.Columns.Count;
+            Boolean orderChanged = _userColumnOrder.Count != LogInfoGridView.Columns.Count;
             List<ColumnSettings> columnOrder = new List<ColumnSettings>();
 
             int visibleColumnIndex = 0;
@@ -793,17 +793,17 @@ namespace OutlookExpanderStyle
                 columnOrder.Add(new ColumnSettings(visibleColumnName, true));
 
                 // Same count: compare name by name, and any difference marks the order as changed.
-                if (!flag)
+                if (!orderChanged)
                 {
                     int cidx = visibleColumnIndex++;
                     if (_userColumnOrder[cidx].Name != visibleColumnName)
                     {
-                        flag = true;
+                        orderChanged = true;
                     }
                 }
             }
 
-            if (!flag)
+            if (!orderChanged)
             {
                 return;
             }
