@@ -20,12 +20,7 @@ namespace OutlookExpanderStyle
                 throw new ArgumentNullException("action");
             }
             _action = action;
-            Func<T, bool> func = canExecute;
-            if (canExecute == null)
-            {
-                func = ((T anything) => true);
-            }
-            _canExecute = func;
+            _canExecute = canExecute ?? ((T anything) => true);
         }
         /// <summary>
         /// The parameter is cast to T. A value of another type throws, and so does null when T is a
@@ -33,7 +28,7 @@ namespace OutlookExpanderStyle
         /// </summary>
         public bool CanExecute(object parameter)
         {
-            return _canExecute((T)((object)parameter));
+            return _canExecute((T)parameter);
         }
         /// <summary>
         /// Raised only through RaiseCanExecuteChanged, so bound controls re-query CanExecute only
@@ -42,7 +37,7 @@ namespace OutlookExpanderStyle
         public event EventHandler CanExecuteChanged;
         public void Execute(object parameter)
         {
-            _action((T)((object)parameter));
+            _action((T)parameter);
         }
         public void RaiseCanExecuteChanged()
         {

@@ -202,7 +202,7 @@ namespace OutlookExpanderStyle
             {
                 try
                 {
-                    var obj = Newtonsoft.Json.Linq.JToken.Parse(strInput);
+                    Newtonsoft.Json.Linq.JToken.Parse(strInput);
                     return true;
                 }
                 catch (JsonReaderException) //some exception
@@ -795,8 +795,7 @@ namespace OutlookExpanderStyle
                 // Same count: compare name by name, and any difference marks the order as changed.
                 if (!orderChanged)
                 {
-                    int cidx = visibleColumnIndex++;
-                    if (_userColumnOrder[cidx].Name != visibleColumnName)
+                    if (_userColumnOrder[visibleColumnIndex++].Name != visibleColumnName)
                     {
                         orderChanged = true;
                     }
